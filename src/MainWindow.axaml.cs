@@ -1,0 +1,944 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Dynamic;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.Loader;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using AvaloniaGif;
+using Newtonsoft.Json;
+using TL;
+using Unidecode.NET;
+using WTelegram;
+using Bitmap = Avalonia.Media.Imaging.Bitmap;
+using Color = Avalonia.Media.Color;
+using File = System.IO.File;
+
+namespace BraleTro
+{
+    public partial class MainWindow : Window
+    {
+        // --- Telegram UI State Helpers ---
+        private async Task SetTelegramConnectingState(string s) =>
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                // Every login input and logout is disabled while a step is pending, so no second
+                // submit can start until the connected, disconnected or error state re-enables
+                // them.
+                tb_telegramStatus.Text = "Telegram: Connecting...";
+                tb_telegramStatus.Foreground = Brushes.Orange;
+                tb_telegramLoginStatus.Text = s;
+                tb_telegramLoginStatus.Foreground = Brushes.Yellow;
+                tb_telegramPhone.IsEnabled = false;
+                bt_SubmitPhone.IsEnabled = false;
+                tb_telegramCode.IsEnabled = false;
+                bt_SubmitCode.IsEnabled = false;
+                tb_telegramPassword.IsEnabled = false;
+                bt_SubmitPassword.IsEnabled = false;
+                bt_TelegramLogout.IsEnabled = false;
+            });
+
+        private async Task SetTelegramConnectedState(User u)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                tb_telegramStatus.Text = "Telegram: Connected";
+                tb_telegramStatus.Foreground = Brushes.Green;
+                tb_telegramLoginStatus.Text = "Logged in: " + (
+                    u.username ?? u.phone);
+                tb_telegramLoginStatus.Foreground = Brushes.LightGreen;
+
+                bt_TelegramLogout.IsEnabled = true; // Enable relevant controls
+                bt_RefreshChannels.IsEnabled = true;
+                bt_ToggleReceiving.IsEnabled = true;
+
+                tb_telegramPhone.IsEnabled = false; // Disable login inputs
+                bt_SubmitPhone.IsEnabled = false;
+                tb_telegramCode.IsEnabled = false;
+                bt_SubmitCode.IsEnabled = false;
+                tb_telegramPassword.IsEnabled = false;
+                bt_SubmitPassword.IsEnabled = false;
+                
+                var cfg = LoadConfig();
+                // Stored as "True" or "False"; an indeterminate checkbox counts as false.
+                cfg["StayLoggedIn"] = cb_StayLoggedIn.IsChecked.GetValueOrDefault().ToString();
+                SaveConfig(cfg);
+            });
+        }
+
+        /// <summary>
+        /// Phone and code inputs come back, but the password ones stay off. The cached selection is
+        /// cleared after the dispatch, so starting again needs a new selection.
+        /// </summary>
+        private async Task SetTelegramDisconnectedState(string s)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                tb_telegramStatus.Text = "Telegram: Disconnected";
+                tb_telegramStatus.Foreground = Brushes.Red;
+                tb_telegramLoginStatus.Text = s;
+                tb_telegramLoginStatus.Foreground = Brushes.Yellow; // Reset status text
+                
+                tb_telegramPhone.IsEnabled = true;              
+                bt_SubmitPhone.IsEnabled = true;
+                tb_telegramCode.IsEnabled = true;
+                bt_SubmitCode.IsEnabled = true;
+                tb_telegramPassword.IsEnabled = false;
+                bt_SubmitPassword.IsEnabled = false;
+                bt_TelegramLogout.IsEnabled = false;
+                
+                bt_RefreshChannels.IsEnabled = false; // Disable relevant controls
+                bt_ToggleReceiving.IsEnabled = false;
+                
+                sp_ChannelsList.Children.Clear(); // Clear channels but keep login opts
+            });
+            _availableChats.Clear(); // Clear cached data
+            _selectedChatIds.Clear();
+        }
+
+        /// <summary>
+        /// Password controls keep whatever state they had, and logout stays available only while a
+        /// user object is still held.
+        /// </summary>
+        private async Task SetTelegramErrorState(string e)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                tb_telegramStatus.Text = "Telegram: Error";
+                tb_telegramStatus.Foreground = Brushes.Red;
+                tb_telegramLoginStatus.Text = e;
+                tb_telegramLoginStatus.Foreground = Brushes.OrangeRed;
+                // Assume error allows retry input
+                tb_telegramPhone.IsEnabled = true;
+                bt_SubmitPhone.IsEnabled = true;
+                tb_telegramCode.IsEnabled = true;
+                bt_SubmitCode.IsEnabled = true;
+                // Password enabled/disabled depends on if we were waiting
+                tb_telegramPassword.IsEnabled = tb_telegramPassword.IsEnabled;
+                bt_SubmitPassword.IsEnabled = bt_SubmitPassword.IsEnabled;
+                bt_TelegramLogout.IsEnabled = _telegramUser != null;
+            });
+        }
+
+        // --- Safe Session File Deletion ---
+
+        private void SafelyDeleteSessionFile() =>
+            SafelyDeleteSessionFile(_sessionFilePath); // Call overload with default path
+        /// <summary>
+        /// An empty path returns silently. A failed delete is only logged as a warning, so callers
+        /// carry on.
+        /// </summary>
+        private void SafelyDeleteSessionFile(string filePathToDelete)
+        {
+            if (string.IsNullOrEmpty(filePathToDelete))
+            {
+                return;
+            }
+            try
+            {
+                if (File.Exists(filePathToDelete))
+                {
+                    File.Delete(filePathToDelete);
+                    LogMessage($"Deleted session file: {Path.GetFileName(filePathToDelete)}", LogLevel.Debug);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogMessage(
+                    $"Session Del Err ({Path.GetFileName(filePathToDelete)}): {ex.Message}",
+                    LogLevel.Warning);
+            }
+        }
+        private async void bt_RefreshChannels_Click(object? s, RoutedEventArgs e) =>
+            await LoadAndDisplayChannels();
+        #nullable enable
+        /// <summary>
+        /// _channels keys are the plain numeric IDs written while listing chats, so any "Channel__"
+        /// or "Chat__" prefix is stripped first. Returns null for chats not listed under the
+        /// current type filters.
+        /// </summary>
+        public string? GetChatNameById(string chatId)
+        {
+            var normalizedId = NormalizeChatId(chatId);
+            return _channels.TryGetValue(normalizedId, out var name) ? name : null;
+        }        // --- Load and Display Channels (Optimized & Simplified) ---
+        private async Task LoadAndDisplayChannels()
+        {
+            
+            if (_telegramClient == null || _telegramUser == null)
+            {
+                ShowMessageBox("Login first.");
+                return;
+            }
+            LogMessage("Refreshing channel list...");
+
+            // Update UI elements
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                gif_bar.IsVisible = true;
+                bt_RefreshChannels.IsEnabled = false;
+                bt_ToggleReceiving.IsEnabled = false;
+                sp_ChannelsList.Children.Clear();
+                sp_ChannelsList.Children.Add(new TextBlock { Text = "Loading channels...", HorizontalAlignment = HorizontalAlignment.Center });
+            });
+
+            // Cleared before the fetch, so after a failed load no names resolve until the next
+            // successful refresh.
+            _channels.Clear(); // Clear the main storage
+
+            try
+            {
+                // Get all dialogs from Telegram
+                var diags = await _telegramClient.Messages_GetAllDialogs();
+
+                // Get UI filter settings
+                bool showChannels = false, showGroups = false, showPrivate = false;
+                // Checkbox states are read through the dispatcher so the read works on whichever
+                // thread resumes after the dialog fetch.
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    showChannels = cb_ChannelTypeChannels.IsChecked ?? false;
+                    showGroups = cb_ChannelTypeGroups.IsChecked ?? false;
+                    showPrivate = cb_ChannelTypePrivate.IsChecked ?? false;
+                });
+
+                // Prepare lists of items to display
+                var chatsToShow = new List<ChatBase>();
+                var usersToShow = new List<User>();
+
+                // Filter chats (channels, supergroups, groups) based on UI checkboxes
+                if (diags.chats != null)
+                {
+                    foreach (var chat in diags.chats.Values)
+                    {
+                        bool shouldShow = false;
+                        // Any other ChatBase kind matches neither branch and is never shown.
+                        if (chat is Channel channel)
+                        {
+                            // Telegram API treats both regular channels and supergroups as Channel objects
+                            // Differentiate based on IsChannel flag
+                            shouldShow = channel.IsChannel ? showChannels : showGroups;
+                        }
+                        else if (chat is Chat basicGroup)
+                        {
+                            shouldShow = showGroups;
+                        }
+
+                        if (shouldShow)
+                        {
+                            chatsToShow.Add(chat);
+                        }
+                    }
+                }
+
+                // Filter users (private chats) based on UI checkboxes
+                if (diags.users != null && showPrivate)
+                {
+                    foreach (var user in diags.users.Values)
+                    {
+                        // Exclude self and bots
+                        if (user.id != _telegramUser.id && !user.IsBot)
+                        {
+                            usersToShow.Add(user);
+                        }
+                    }
+                }
+
+                // Sort the items alphabetically by title (or concatenated name)
+                chatsToShow = chatsToShow.OrderBy(c => c.ToString()).ToList();
+                usersToShow = usersToShow.OrderBy(u => (u.first_name + " " + u.last_name).Trim()).ToList();
+
+
+                // Update UI on the main thread
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    sp_ChannelsList.Children.Clear();
+                    if (!chatsToShow.Any() && !usersToShow.Any())
+                    {
+                        sp_ChannelsList.Children.Add(new TextBlock { Text = "No chats or users found for selected types.", HorizontalAlignment = HorizontalAlignment.Center });
+                        return;
+                    }
+
+                    // Display filtered chats
+                    foreach (var chat in chatsToShow)
+                    {
+                        string chatNameToDisplay = TransliterateToAscii(chat.Title);
+                        // Keyed by the plain ID string so GetChatNameById can find it. The map is
+                        // rebuilt on each refresh and only holds chats that passed the filters.
+                        _channels[chat.ID.ToString()] = chatNameToDisplay; // Normalize key
+
+                        // Tag holds the boxed long ID, and Channel_CheckBox_Changed only acts when
+                        // it is a long. The checked state is restored from _selectedChatIds, so a
+                        // refresh keeps the selection.
+                        var cb = new CheckBox
+                        {
+                            Content = chatNameToDisplay,
+                            Tag = chat.ID, // Store ID
+                            IsChecked = _selectedChatIds.Contains(chat.ID),
+                            Margin = new Thickness(5),
+                            IsEnabled = !_isReceiving // Disable during receiving
+                        };
+                        cb.Checked += Channel_CheckBox_Changed;
+                        cb.Unchecked += Channel_CheckBox_Changed;
+                        sp_ChannelsList.Children.Add(cb);
+                    }
+
+                    // Display filtered users
+                    foreach (var user in usersToShow)
+                    {
+                        string chatNameToDisplay = NormalizeChatId((user.first_name + " " + user.last_name).Trim());
+                        _channels[user.id.ToString()] = chatNameToDisplay; // Normalize key
+
+                        var cb = new CheckBox
+                        {
+                            Content = chatNameToDisplay,
+                            Tag = user.id, // Store ID
+                            IsChecked = _selectedChatIds.Contains(user.id),
+                            Margin = new Thickness(5),
+                            IsEnabled = !_isReceiving // Disable during receiving
+                        };
+                        cb.Checked += Channel_CheckBox_Changed;
+                        cb.Unchecked += Channel_CheckBox_Changed;
+                        sp_ChannelsList.Children.Add(cb);
+                    }
+                });
+                // The found totals are counted before filtering; the displayed numbers are counted
+                // after it.
+                LogMessage($"Found {diags.chats?.Count ?? 0} chats & {diags.users?.Count ?? 0} users. Displayed {chatsToShow.Count} chats, {usersToShow.Count} users.");
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"Channel Load Err: {ex.Message}", LogLevel.Error);
+                ShowMessageBox($"Channel Load Err: {ex.Message}");
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    sp_ChannelsList.Children.Clear();
+                    sp_ChannelsList.Children.Add(new TextBlock { Text = "Error loading.", Foreground = Brushes.Red, HorizontalAlignment = HorizontalAlignment.Center });
+                });
+            }
+            finally
+            { // Update UI elements on completion/failure
+                // Runs on success and failure alike, so the buttons come back even when the fetch
+                // throws.
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    gif_bar.IsVisible = false;
+                    bt_RefreshChannels.IsEnabled = true;
+                    bt_ToggleReceiving.IsEnabled = true;
+                });
+            }
+        }
+        private async void ChannelType_Changed(object? s, RoutedEventArgs e)
+        {
+            if (_telegramUser != null)
+            {
+                await LoadAndDisplayChannels();
+            }
+        }
+        private void Channel_CheckBox_Changed(object? s, RoutedEventArgs e)
+        {
+            if (s is CheckBox cb)
+            {
+                // A Tag of any other type is ignored and nothing is saved. The Contains check
+                // keeps the list free of duplicates, and the config is written on every toggle.
+                if (cb.Tag is long id)
+                { // Store ID is long again
+                    if (cb.IsChecked ?? false)
+                    {
+                        if (!_selectedChatIds.Contains(id))
+                        {
+                            _selectedChatIds.Add(id);
+                        }
+                    }
+                    else
+                    {
+                        _selectedChatIds.Remove(id);
+                    }
+                    SaveSelectedChannelsConfig();
+                }
+            }
+        }
+        /// <summary>
+        /// The config is read before the try, so a read failure is not caught here. IDs are stored
+        /// as a JSON array string, e.g. "[123,456]".
+        /// </summary>
+        private void SaveSelectedChannelsConfig()
+        {
+            var cfg = LoadConfig();
+            try
+            {
+                // Store List<long>
+                cfg["SelectedChannels"] = JsonConvert.SerializeObject(_selectedChatIds);
+                SaveConfig(cfg);
+            }
+            catch (Exception ex)
+            {
+                LogMessage(
+                    $"Channel Save Err: {ex.Message}",
+                    LogLevel.Warning);
+            }
+        }
+        /// <summary>
+        /// async void: callers cannot await it or see its failures, so every exception is caught
+        /// and logged here. The phone entry must start with '+'; otherwise it shows a message and
+        /// writes nothing.
+        /// </summary>
+        private async void SaveSelectedChannelNamesToFile()
+        {
+            try
+            {
+                // Get phone number using UI thread access
+                string phoneNumber = "";
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    phoneNumber = tb_telegramPhone?.Text?.Trim() ?? "";
+                });
+
+                // Validate phone number
+                if (string.IsNullOrWhiteSpace(phoneNumber) || !phoneNumber.StartsWith("+"))
+                {
+                    ShowMessageBox("Please enter a valid phone number starting with '+'");
+                    return;
+                }
+
+                // Create phone-specific filename
+                string cleanedPhoneNumber = new string(phoneNumber.Where(char.IsDigit).ToArray());
+                string fileName = $"DTTGCopierSession_{cleanedPhoneNumber}.session";
+                fileName = Regex.Replace(fileName, @"[\\/*?:""<>|]", "_");
+
+                string txtFilePath = Path.Combine(messagesBasePath ?? "", $"SelectedChannelNames_{fileName}.txt");
+
+                // GetMessageByIdAsync resolves reply lookups against these caches. They are
+                // rebuilt from a fresh dialog fetch each time copying starts.
+                _chats.Clear();
+                _users.Clear();
+                var diags = await _telegramClient.Messages_GetAllDialogs();
+                foreach (var (id, chat) in diags.chats)
+                {
+                    _chats[id] = chat;
+                }
+                foreach (var (id, user) in diags.users)
+                {
+                    _users[id] = user;
+                }
+                
+                // Get selected channels
+                List<string> selectedNames = GetSelectedChannels() ?? new List<string>();
+                selectedNames = selectedNames.Where(name => !string.IsNullOrWhiteSpace(name)).ToList() ?? new List<string>(); // Filter invalid names before transliterating
+
+                if (selectedNames.Count == 0)
+                {
+                    LogMessage("No channels selected to save", LogLevel.Warning);
+                    return;
+                }
+
+                // Transliterate and normalize names
+                var cleanedNames = new List<string>();
+
+                foreach (string? rawName in selectedNames)
+                {
+                    try
+                    {
+                        if (string.IsNullOrWhiteSpace(rawName)) continue;
+
+                        // 1. Get base name
+                        var rawChatName = GetChatNameById(rawName);
+
+                        // 2. Normalize it (remove chat id prefixes)
+                        string normalized = NormalizeChatId(rawChatName) ?? rawChatName;
+
+                        normalized = TransliterateToAscii(normalized) ?? normalized;
+
+
+
+                        // 3. Sanitize special characters
+                        var sanitized = Regex.Replace(normalized, @"[\\/*?:""<>|]", "_");
+
+                        // 4. Final ASCII conversion
+
+                        sanitized = NormalizeToAscii(sanitized) ?? sanitized;
+
+                        // 5. Store only valid names
+
+                        if (!string.IsNullOrEmpty(sanitized))
+                        {
+                            cleanedNames.Add(sanitized);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage($"Error processing channel {rawName}: {ex.Message}", LogLevel.Error);
+                    }
+                }
+                
+                
+
+                // Safe write with UTF-8 encoding
+                if (cleanedNames.Count > 0)
+                {
+                    Directory.CreateDirectory(messagesBasePath ?? Directory.GetCurrentDirectory());
+                    // Written without a BOM; the file is replaced each time copying starts.
+                    File.WriteAllLines(txtFilePath, cleanedNames, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+                    LogMessage($"Saved {cleanedNames.Count} channel names to {txtFilePath}");
+                }
+                else
+                {
+                    LogMessage("No valid channel names to save", LogLevel.Warning);
+                }
+
+            }
+            catch (Exception ex)
+            {
+                LogMessage("Critical error saving channels: " + ex.Message, LogLevel.Error);
+            }
+           
+
+            
+        }
+        private List<string> GetSelectedChannels()
+        {
+            return _selectedChatIds
+                .Select(id => id.ToString())
+                .Select(NormalizeChatId)
+                .ToList();
+        }
+        /// <summary>
+        /// Only removes combining marks after FormD, so "Café" becomes "Cafe". Letters with no
+        /// decomposition, such as "ß" or Cyrillic, pass through unchanged, so the result can still
+        /// hold non-ASCII characters. Null or empty input is returned as is.
+        /// </summary>
+        public static string TransliterateToAscii(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+                return text;
+
+            // Decompose and remove diacritic marks
+            var normalizedString = text.Normalize(NormalizationForm.FormD);
+            var stringBuilder = new StringBuilder();
+
+            foreach (var c in normalizedString)
+            {
+                var unicodeCategory = CharUnicodeInfo.GetUnicodeCategory(c);
+                if (unicodeCategory != UnicodeCategory.NonSpacingMark)
+                    stringBuilder.Append(c);
+            }
+
+            // Return recomposed string
+            return stringBuilder.ToString().Normalize(NormalizationForm.FormC);
+        }
+
+        /// <summary>
+        /// FormD followed by an ASCII round trip: Encoding.ASCII replaces every non-ASCII code unit
+        /// with '?'. Applied alone, "é" would give "e?" because the split-off accent is itself
+        /// replaced. Where it follows TransliterateToAscii, such marks are already gone, so only
+        /// letters with no ASCII base, such as Cyrillic, turn into '?'.
+        /// </summary>
+        public static string NormalizeToAscii(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+                return text;
+
+            // First remove diacritics using Unicode normalization
+            var normalizedText = text.Normalize(NormalizationForm.FormD);
+
+            // Then remove any remaining non-ASCII characters
+            return Encoding.ASCII.GetString(
+                Encoding.ASCII.GetBytes(normalizedText));
+        }
+
+        /// <summary>
+        /// Normalizes a chat ID by removing prefixes like "Channel__" or "Chat__".
+        /// Returns the original ID if no prefix is found.
+        /// </summary>
+        public static string NormalizeChatId(string chatId)
+        {
+            // 9 and 6 are the lengths of "Channel__" and "Chat__", so "Channel__123" gives "123".
+            // Matching is case-sensitive, and a null ID throws.
+            if (chatId.StartsWith("Channel__"))
+            {
+                return chatId.Substring(9);
+            }
+            else if (chatId.StartsWith("Chat__"))
+            {
+                return chatId.Substring(6);
+            }
+            
+            return chatId;
+        }
+        #nullable disable
+
+        /// <summary>
+        /// Posted to the dispatcher without awaiting, so the change appears after this returns.
+        /// </summary>
+        private void UpdateReceivingButtonState()
+        {
+            Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                if (_isReceiving)
+                {
+                    bt_ToggleReceiving.Content = "Stop Copying";
+                    bt_ToggleReceiving.Background = Brushes.DarkRed;
+                    tb_telegramStatus.Text = "Telegram: Copying "; // Use TG status
+                    tb_telegramStatus.Foreground = Brushes.LimeGreen;
+                }
+                else
+                {
+                    bt_ToggleReceiving.Content = "Start Copying";
+                    bt_ToggleReceiving.Background = Brushes.Green;
+                    bool loggedIn = _telegramUser != null;
+                    tb_telegramStatus.Text = loggedIn ? "Telegram: Connected" : "Telegram: Disconnected";
+                    tb_telegramStatus.Foreground = loggedIn ? Brushes.Green : Brushes.Red;
+                }
+            });
+        }
+        private void DisableChannelSelectionUI(bool dis)
+        {
+            Dispatcher.UIThread.InvokeAsync(() =>
+            { // Ensure on UI thread
+                bt_RefreshChannels.IsEnabled = !dis;
+                cb_ChannelTypeChannels.IsEnabled = !dis;
+                cb_ChannelTypeGroups.IsEnabled = !dis;
+                cb_ChannelTypePrivate.IsEnabled = !dis;
+                // Children can also include the loading or error TextBlocks, which are toggled
+                // along with the checkboxes.
+                foreach (var control in sp_ChannelsList.Children)
+                {
+                    if (control is Control c)
+                    {
+                        c.IsEnabled = !dis;
+                    }
+                }
+            });
+        }
+
+        // --- OnMessage ---
+        private async Task Client_OnUpdate(UpdatesBase updates)
+        {
+            // While copying is off, updates are dropped outright rather than queued, so messages
+            // received then are never saved.
+            if (!_isReceiving)
+            {
+                return;
+            }
+
+            foreach (var update in updates.UpdateList)
+            {
+                MessageBase? messageBase = null;
+                int? replyToMsgId = null;
+                long chatId = 0;
+                switch (update)
+                {
+                    case UpdateNewMessage unm:
+                        messageBase = unm.message;
+                        // Peer.ID is the value later matched against _selectedChatIds and used for
+                        // the reply lookup.
+                        chatId = unm.message.Peer.ID;
+                        if (unm.message.ReplyTo is MessageReplyHeader replyHeader)
+                        {
+                            replyToMsgId = replyHeader.reply_to_msg_id;
+                        }
+                        break;
+                    case UpdateNewChannelMessage unmc:
+                        messageBase = unmc.message;
+                        chatId = unmc.message.Peer.ID;
+                        if (unmc.message.ReplyTo is MessageReplyHeader replyHeaderChannel)
+                        {
+                            replyToMsgId = replyHeaderChannel.reply_to_msg_id;
+                        }
+
+                        break;
+                }
+
+                // Only Message is handled; service messages and other update kinds are skipped.
+                // The work is started with Task.Run and not awaited, so several messages can be
+                // processed at once and saved in any order. Exceptions are caught inside the task
+                // because nothing observes it.
+                if (messageBase is Message msg)
+                { 
+                    var currentReplyId = replyToMsgId;
+                    var currentChatId = chatId;
+                    var chats = updates.Chats;
+                    var users = updates.Users;
+                    // No need to copy chats/users if using Dictionary<long, T> from client event
+
+                    Task.Run(async () =>
+                    {
+                        try
+                        {
+                            MessageBase? repliedMessageBase = null;
+                            if (currentReplyId != null)
+                            {
+                                repliedMessageBase = await GetMessageByIdAsync(currentChatId, currentReplyId.Value);
+                            }
+                            if (repliedMessageBase is Message repliedMsg)
+                            {
+                                await ProcessAndSaveMessage(msg, chats, users, repliedMsg);
+                                return;
+                            }
+
+                            // If replied message couldn't be fetched, process without it
+                            await ProcessAndSaveMessage(msg, chats, users, null);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogMessage($"Error processing message: {ex.Message}");
+                        }
+                    });
+                }
+            }
+        }
+        /// <summary>
+        /// Only finds chats present in _chats or _users, which SaveSelectedChannelNamesToFile
+        /// fills. Until that finishes, every lookup logs "not found" and returns null, and the
+        /// message is saved without its reply. Channel message IDs are numbered per channel, so
+        /// channels need Channels_GetMessages with the access hash. Basic groups and private chats
+        /// share one numbering per account, so Messages_GetMessages takes the bare ID. Any failure
+        /// is logged and yields null rather than throwing.
+        /// </summary>
+        private async Task<MessageBase?> GetMessageByIdAsync(long chatId, int messageId)
+        {
+            try
+            {
+
+                if (_chats.TryGetValue(chatId, out var chat))
+                {
+                    var inputMessages = new[] { new InputMessageID { id = messageId } };
+
+                    if (chat is Channel channel)
+                    {
+                        LogMessage($"Fetching from channel {channel.ID}");
+                        var batch = await _telegramClient.Channels_GetMessages(
+                            new InputChannel(channel.id, channel.access_hash),
+                            inputMessages
+                        );
+                        return batch?.Messages?.FirstOrDefault();
+                    }
+                    else
+                    {
+                        LogMessage($"Fetching from group chat {chat.ID}");
+                        var batch = await _telegramClient.Messages_GetMessages(inputMessages);
+                        return batch?.Messages?.FirstOrDefault();
+                    }
+                }
+                else if (_users.TryGetValue(chatId, out var user))
+                {
+                    LogMessage($"Fetching private chat with user {user.ID}");
+                    var inputMessages = new[] { new InputMessageID { id = messageId } };
+                    var batch = await _telegramClient.Messages_GetMessages(inputMessages);
+                    return batch?.Messages?.FirstOrDefault();
+                }
+                else
+                {
+                    LogMessage($"Chat/User {chatId} not found. Known chats: {string.Join(",", _chats.Keys)} | Known users: {string.Join(",", _users.Keys)}");
+                }
+
+
+                return null;
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"Error fetching {messageId} from {chatId}: {ex.Message}");
+                return null;
+            }
+        }
+
+
+
+        private async Task ProcessAndSaveMessage(
+    Message m,
+    IReadOnlyDictionary<long, ChatBase> cs,
+    IReadOnlyDictionary<long, User> us,
+    Message repliedMessage)
+        {
+            var currentChatId = m.Peer.ID;
+            // Messages from chats not in _selectedChatIds end here, after any reply fetch has
+            // already run.
+            if (!_selectedChatIds.Contains(currentChatId)) return;
+
+            // Get Chat name
+            string cn = cs.TryGetValue(currentChatId, out var chat)
+                ? chat.ToString()
+                : $"Chat_{currentChatId}";
+
+            // Get Poster details
+            long posterId = 0;
+            string posterName = "N/A";
+            // Without a user sender, posterId stays 0; channel posts get "Channel" and anything
+            // else keeps "N/A".
+            if (m.From is PeerUser u)
+            {
+                posterId = u.user_id;
+                if (us.TryGetValue(posterId, out var user))
+                {
+                    posterName = user.ToString();
+                }
+            }
+            else if (m.Peer is PeerChannel)
+            {
+                posterName = "Channel";
+            }
+            var messageContent = ProcessMessageContent(m.message);
+            var repliedMessageContent = repliedMessage != null
+      ?ProcessMessageContent(repliedMessage.message)
+      : "NONE";
+            // The log line is capped at 2000 characters; the saved content is not cut.
+            LogMessage($"'{cn}': {messageContent?.Substring(0, Math.Min(messageContent?.Length ?? 0, 2000))}");
+            await SaveProcessedMessageToFile(messageContent, repliedMessageContent, m, cn, posterId, posterName);
+
+
+        }
+
+
+        /// <summary>
+        /// Empty or whitespace text, as on media-only messages, becomes "[media message]" and skips
+        /// cleaning. With smart processing on, an empty result or an exception from the processor
+        /// falls back to the cleaned text.
+        /// </summary>
+        private string ProcessMessageContent(string rawMessage)
+        {
+            if (string.IsNullOrWhiteSpace(rawMessage))
+            {
+                return "[media message]";
+            }
+
+            var cleanedRaw = CleanText(rawMessage);
+            string result;
+            // Assume UpdateSmartProcessingStateAsync was called before processing
+            if (_isSmartProcessingEnabled)
+            {
+                try
+                {
+                    LogMessage($"Smart Processing Enabled (using cached state). Processing message...", LogLevel.Debug);
+                    var processed = _signalProcessor.UpdateMessageInJson(cleanedRaw);
+                    result = string.IsNullOrEmpty(processed) ? cleanedRaw : processed;
+                }
+                catch (Exception ex)
+                {
+                    LogMessage($"Content processing error during Smart Processing: {ex.Message}", LogLevel.Error);
+                    result = cleanedRaw; // Fallback
+                }
+            }
+            else
+            {
+                LogMessage($"Smart Processing Disabled (using cached state). Returning raw message.", LogLevel.Debug);
+                return cleanedRaw;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// FormKD folds compatibility forms before marks are dropped, so "ﬁ" becomes "fi" and a
+        /// fullwidth "１" becomes "1". The regex works on UTF-16 code units, so \p{Cs} removes both
+        /// halves of every surrogate pair. Emoji and any other character outside the Basic
+        /// Multilingual Plane vanish entirely, while \p{So} catches single-unit symbols such as
+        /// "✅". "✅ Buy 🚀" ends as "Buy" after the trim.
+        /// </summary>
+        private string CleanText(string input)
+        {
+            if (string.IsNullOrEmpty(input))
+                return input;
+
+            // Normalize and filter
+            var filtered = input.Normalize(NormalizationForm.FormKD);
+            var cleaned = new StringBuilder();
+
+            foreach (var c in filtered)
+            {
+                var category = CharUnicodeInfo.GetUnicodeCategory(c);
+                if (category != UnicodeCategory.NonSpacingMark)
+                {
+                    cleaned.Append(c);
+                }
+            }
+
+            // Regex auxiliary cleanup
+            return Regex.Replace(cleaned.ToString(),
+                @"[\p{So}\p{Cn}\p{Cs}\p{Co}]+", // Extra layer for symbols
+                string.Empty)
+                .Trim();
+        }
+        private async void bt_ToggleReceiving_Click(object? s, RoutedEventArgs e)
+        {
+            if (_telegramUser == null)
+            {
+                ShowMessageBox("Login first.");
+                return;
+            }
+
+            if (!_selectedChatIds.Any())
+            {
+                ShowMessageBox("Select channels.");
+                return;
+            }
+
+            // The guards run before the flag flips, so a refused start leaves the state untouched.
+            // The smart-processing state is refreshed only when starting.
+            _isReceiving = !_isReceiving;
+            if (_isReceiving)
+            {
+                // Update processing state just before starting
+                await UpdateSmartProcessingStateAsync();
+
+                LogMessage(
+                    $"Started receiving ({_selectedChatIds.Count} chats). Smart Processing: {_isSmartProcessingEnabled}" // Log the state read
+                );
+                DisableChannelSelectionUI(true);
+                // Not awaited: the method is async void and returns at its first await, so the
+                // reply caches it fills may still be empty when the first messages arrive.
+                SaveSelectedChannelNamesToFile();
+            }
+            else
+            {
+                LogMessage($"Stopped receiving.");
+                DisableChannelSelectionUI(false);
+            }
+            UpdateReceivingButtonState();
+        }
+
+        private async void SmartProcessing_StateChanged(object? sender, RoutedEventArgs e) =>
+            await UpdateSmartProcessingStateAsync();
+
+        /// <summary>
+        /// A null checkbox state counts as enabled. If the dispatcher call throws, the assignment
+        /// is skipped and the previous cached value stays.
+        /// </summary>
+        private async Task UpdateSmartProcessingStateAsync()
+        {
+            bool isEnabled = true; // Default to enabled if reading fails
+            try
+            {
+                isEnabled = await Dispatcher.UIThread.InvokeAsync(() => cb_SmartSignalProcessing?.IsChecked ?? true);
+                _isSmartProcessingEnabled = isEnabled;
+                LogMessage($"Smart Signal Processing state updated to: {_isSmartProcessingEnabled}", LogLevel.Debug);
+            }
+            catch (Exception ex)
+            {
+                // If UI read fails, keep the previous state
+                LogMessage(
+                    $"Error updating Smart Processing state: {ex.Message}. Using default/previous state: {_isSmartProcessingEnabled}.",
+                    LogLevel.Warning
+                );
+            }
+
+            // No return value, just update the field
+        }
+    }
+}
