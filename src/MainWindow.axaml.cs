@@ -26,7 +26,6 @@ using Avalonia.Threading;
 using AvaloniaGif;
 using Newtonsoft.Json;
 using TL;
-using Unidecode.NET;
 using WTelegram;
 using Bitmap = Avalonia.Media.Imaging.Bitmap;
 using Color = Avalonia.Media.Color;
@@ -36,6 +35,165 @@ namespace BraleTro
 {
     public partial class MainWindow : Window
     {
+        private enum LogLevel
+        {
+            Debug,
+            Info,
+            Warning,
+            Error
+        }
+
+        private Client _telegramClient;
+        private User _telegramUser;
+        private string _sessionFilePath;
+        private readonly List<long> _selectedChatIds = new();
+        private readonly Dictionary<string, string> _channels = new();
+        private readonly Dictionary<long, ChatBase> _chats = new();
+        private readonly Dictionary<long, User> _users = new();
+        private readonly List<ChatBase> _availableChats = new();
+        private bool _isReceiving;
+        private bool _isSmartProcessingEnabled;
+        private readonly SignalProcessor _signalProcessor = new();
+        private readonly string _dataFolder;
+        private readonly string messagesBasePath;
+        private readonly object _fileLock = new();
+
+        private string LogsFolder => Path.Combine(_dataFolder, "Logs");
+        private string ConfigFilePath => Path.Combine(_dataFolder, "settings.json");
+
+        /// <summary>
+        /// Settings, session files, Logs/ and Messages/ all live in one folder under the user's
+        /// application data. With Stay Logged In on, the saved phone's session logs in once the
+        /// window opens; with it off, that session file is deleted.
+        /// </summary>
+        public MainWindow()
+        {
+            InitializeComponent();
+            _dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BraleTro");
+            messagesBasePath = Path.Combine(_dataFolder, "Messages");
+            Directory.CreateDirectory(messagesBasePath);
+            Directory.CreateDirectory(LogsFolder);
+
+            bt_panelTelegramConnection.Click += (_, _) => ShowPanel(borderTelegramConnection);
+            bt_panelTelegramChannels.Click += (_, _) => ShowPanel(borderTelegramChannels);
+            bt_panelLog.Click += (_, _) => ShowPanel(borderLog);
+            bt_RefreshChannels.Click += bt_RefreshChannels_Click;
+            bt_ToggleReceiving.Click += bt_ToggleReceiving_Click;
+            bt_SubmitPhone.Click += bt_SubmitPhone_Click;
+            bt_SubmitCode.Click += (_, _) => SubmitLoginInput(tb_telegramCode, "Enter the code Telegram sent you.");
+            bt_SubmitPassword.Click += (_, _) => SubmitLoginInput(tb_telegramPassword, "Enter your 2FA password.");
+            bt_TelegramLogout.Click += bt_TelegramLogout_Click;
+            bt_TelegramLogout.IsEnabled = false;
+
+            var cfg = LoadConfig();
+            if (cfg.TryGetValue("SelectedChannels", out var selected))
+            {
+                _selectedChatIds.AddRange(JsonConvert.DeserializeObject<List<long>>(selected));
+            }
+            if (cfg.TryGetValue("StayLoggedIn", out var stayLoggedIn))
+            {
+                cb_StayLoggedIn.IsChecked = bool.Parse(stayLoggedIn);
+            }
+            if (cfg.TryGetValue("Phone", out var phone))
+            {
+                var sessionFile = SessionFilePath(phone);
+                if (cb_StayLoggedIn.IsChecked != true)
+                {
+                    SafelyDeleteSessionFile(sessionFile);
+                }
+                else if (File.Exists(sessionFile))
+                {
+                    tb_telegramPhone.Text = phone;
+                    Opened += async (_, _) => await ConnectAsync(phone);
+                }
+            }
+            ShowPanel(borderTelegramConnection);
+        }
+
+        private void ShowPanel(Border panel)
+        {
+            borderTelegramConnection.IsVisible = panel == borderTelegramConnection;
+            borderTelegramChannels.IsVisible = panel == borderTelegramChannels;
+            borderLog.IsVisible = panel == borderLog;
+        }
+
+        /// <summary>The settings, as strings by key; no settings file yet gives an empty set.</summary>
+        private Dictionary<string, string> LoadConfig() =>
+            File.Exists(ConfigFilePath)
+                ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(ConfigFilePath)) ?? new()
+                : new();
+
+        private void SaveConfig(Dictionary<string, string> cfg) =>
+            File.WriteAllText(ConfigFilePath, JsonConvert.SerializeObject(cfg, Formatting.Indented));
+
+        /// <summary>Callable from any thread: the line reaches the log panel through the dispatcher.</summary>
+        private void LogMessage(string text, LogLevel level = LogLevel.Info)
+        {
+            var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{level}] {text}";
+            Dispatcher.UIThread.Post(() => lb_AppLog.Items.Add(line));
+            lock (_fileLock)
+            {
+                File.AppendAllText(Path.Combine(LogsFolder, $"log_{DateTime.Now:yyyyMMdd}.txt"), line + Environment.NewLine);
+            }
+        }
+
+        /// <summary>Shows the text in a small modal dialog with an OK button; callable from any thread.</summary>
+        private void ShowMessageBox(string text) =>
+            Dispatcher.UIThread.Post(() =>
+            {
+                var ok = new Button { Content = "OK", Width = 80, HorizontalAlignment = HorizontalAlignment.Center };
+                var dialog = new Window
+                {
+                    Title = Title,
+                    SizeToContent = SizeToContent.WidthAndHeight,
+                    CanResize = false,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Content = new StackPanel
+                    {
+                        Margin = new Thickness(20),
+                        Spacing = 15,
+                        MaxWidth = 420,
+                        Children = { new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap }, ok }
+                    }
+                };
+                ok.Click += (_, _) => dialog.Close();
+                dialog.ShowDialog(this);
+            });
+
+        private void bt_log_Click(object? sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(LogsFolder) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"Could not open the log folder {LogsFolder}: {ex.Message}", LogLevel.Warning);
+            }
+        }
+
+        private void bt_help_Click(object? sender, RoutedEventArgs e) =>
+            ShowMessageBox(
+                "1. Connect: enter your phone number with its country code (starting with '+') and press Submit Phone, " +
+                "then enter the code Telegram sends you and, if asked, your 2FA password.\n" +
+                "2. Channels: tick the channels, groups and private chats to copy; the boxes above the list choose which types it shows.\n" +
+                "3. Press Start Copying. Each new message of a ticked chat is saved, with the message it replies to, " +
+                "as one line of the file named after its chat in:\n" + messagesBasePath + "\n" +
+                "Smart Signal Processing saves trade signals as JSON. Open Log Folder shows the application logs.");
+
+        /// <summary>The page's address is the ProductsUrl setting.</summary>
+        private void bt_more_Click(object? sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(LoadConfig()["ProductsUrl"]) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"Could not open the products page: {ex.Message}", LogLevel.Warning);
+            }
+        }
+
         // --- Telegram UI State Helpers ---
         private async Task SetTelegramConnectingState(string s) =>
             await Dispatcher.UIThread.InvokeAsync(() =>
@@ -136,6 +294,124 @@ namespace BraleTro
                 bt_SubmitPassword.IsEnabled = bt_SubmitPassword.IsEnabled;
                 bt_TelegramLogout.IsEnabled = _telegramUser != null;
             });
+        }
+
+        // --- Telegram Login ---
+        private string SessionFilePath(string phone) =>
+            Path.Combine(_dataFolder, $"DTTGCopierSession_{new string(phone.Where(char.IsDigit).ToArray())}.session");
+
+        private async void bt_SubmitPhone_Click(object? s, RoutedEventArgs e)
+        {
+            var phone = tb_telegramPhone.Text?.Trim() ?? "";
+            if (!phone.StartsWith("+"))
+            {
+                ShowMessageBox("Please enter a valid phone number starting with '+'");
+                return;
+            }
+            await ConnectAsync(phone);
+        }
+
+        /// <summary>
+        /// The API id and hash are the ApiId and ApiHash settings. The phone is kept in the
+        /// settings, so a later start can resume its session.
+        /// </summary>
+        private async Task ConnectAsync(string phone)
+        {
+            _sessionFilePath = SessionFilePath(phone);
+            var cfg = LoadConfig();
+            cfg["Phone"] = phone;
+            SaveConfig(cfg);
+            await SetTelegramConnectingState($"Connecting {phone}...");
+            _telegramClient?.Dispose();
+            _telegramClient = null;
+            try
+            {
+                int.TryParse(cfg.GetValueOrDefault("ApiId"), out var apiId);
+                _telegramClient = new Client(apiId, cfg.GetValueOrDefault("ApiHash") ?? "", _sessionFilePath);
+                _telegramClient.OnUpdates += Client_OnUpdate;
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"Telegram client error: {ex.Message}", LogLevel.Error);
+                await SetTelegramErrorState(ex.Message);
+                return;
+            }
+            await LoginAsync(phone);
+        }
+
+        private async void SubmitLoginInput(TextBox input, string emptyMessage)
+        {
+            if (_telegramClient == null)
+            {
+                ShowMessageBox("Submit your phone number first.");
+                return;
+            }
+            if (string.IsNullOrWhiteSpace(input.Text))
+            {
+                ShowMessageBox(emptyMessage);
+                return;
+            }
+            await LoginAsync(input.Text);
+        }
+
+        /// <summary>One login step: the answer says which input Telegram wants next, null when logged in.</summary>
+        private async Task LoginAsync(string loginInfo)
+        {
+            try
+            {
+                switch (await _telegramClient.Login(loginInfo))
+                {
+                    case "verification_code":
+                        await Dispatcher.UIThread.InvokeAsync(() =>
+                        {
+                            tb_telegramLoginStatus.Text = "Enter the code Telegram sent you.";
+                            tb_telegramCode.IsEnabled = true;
+                            bt_SubmitCode.IsEnabled = true;
+                        });
+                        break;
+                    case "password":
+                        await Dispatcher.UIThread.InvokeAsync(() =>
+                        {
+                            tb_telegramLoginStatus.Text = "Enter your 2FA password.";
+                            tb_telegramPassword.IsEnabled = true;
+                            bt_SubmitPassword.IsEnabled = true;
+                        });
+                        break;
+                    case null:
+                        _telegramUser = _telegramClient.User;
+                        LogMessage($"Logged in as {_telegramUser}.");
+                        await SetTelegramConnectedState(_telegramUser);
+                        await LoadAndDisplayChannels();
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"Telegram login error: {ex.Message}", LogLevel.Error);
+                await SetTelegramErrorState(ex.Message);
+            }
+        }
+
+        private async void bt_TelegramLogout_Click(object? s, RoutedEventArgs e)
+        {
+            if (_isReceiving)
+            {
+                bt_ToggleReceiving_Click(s, e);
+            }
+            try
+            {
+                await _telegramClient.Auth_LogOut();
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"Logout error: {ex.Message}", LogLevel.Warning);
+            }
+            _telegramClient.Dispose();
+            _telegramClient = null;
+            _telegramUser = null;
+            SafelyDeleteSessionFile();
+            await SetTelegramDisconnectedState("Logged out.");
+            LogMessage("Logged out of Telegram.");
         }
 
         // --- Safe Session File Deletion ---
@@ -804,6 +1080,30 @@ namespace BraleTro
             await SaveProcessedMessageToFile(messageContent, repliedMessageContent, m, cn, posterId, posterName);
 
 
+        }
+
+        /// <summary>
+        /// Appends one JSON line to the chat's file in messagesBasePath, named the way
+        /// SaveSelectedChannelNamesToFile makes chat names safe; UTF-8 without a BOM.
+        /// </summary>
+        private Task SaveProcessedMessageToFile(string content, string repliedContent, Message message, string chatName, long posterId, string posterName)
+        {
+            var fileName = NormalizeToAscii(Regex.Replace(TransliterateToAscii(chatName), @"[\\/*?:""<>|]", "_")) + ".txt";
+            var line = JsonConvert.SerializeObject(new
+            {
+                MessageId = message.id,
+                Date = message.date,
+                ChatName = chatName,
+                PosterId = posterId,
+                PosterName = posterName,
+                Content = content,
+                RepliedContent = repliedContent
+            });
+            lock (_fileLock)
+            {
+                File.AppendAllText(Path.Combine(messagesBasePath, fileName), line + Environment.NewLine, new UTF8Encoding(false));
+            }
+            return Task.CompletedTask;
         }
 
 
