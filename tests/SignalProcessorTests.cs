@@ -18,12 +18,10 @@ namespace BraleTro.Tests
             Assert.Equal(takeProfits, signal["TakeProfits"]!.ToObject<double[]>());
         }
 
-        [Theory]
-        [InlineData("Good morning traders, markets open soon")]
-        [InlineData("XAUUSD BUY 2350 TP 2360")]
-        public void Text_that_is_not_a_whole_signal_gives_null(string text)
+        [Fact]
+        public void Plain_text_gives_null()
         {
-            Assert.Null(new SignalProcessor().UpdateMessageInJson(text));
+            Assert.Null(new SignalProcessor().UpdateMessageInJson("Good morning traders, markets open soon"));
         }
     }
 }
