@@ -362,20 +362,10 @@ namespace BraleTro
                 switch (await _telegramClient.Login(loginInfo))
                 {
                     case "verification_code":
-                        await Dispatcher.UIThread.InvokeAsync(() =>
-                        {
-                            tb_telegramLoginStatus.Text = "Enter the code Telegram sent you.";
-                            tb_telegramCode.IsEnabled = true;
-                            bt_SubmitCode.IsEnabled = true;
-                        });
+                        await AskForLoginInput("Enter the code Telegram sent you.", tb_telegramCode, bt_SubmitCode);
                         break;
                     case "password":
-                        await Dispatcher.UIThread.InvokeAsync(() =>
-                        {
-                            tb_telegramLoginStatus.Text = "Enter your 2FA password.";
-                            tb_telegramPassword.IsEnabled = true;
-                            bt_SubmitPassword.IsEnabled = true;
-                        });
+                        await AskForLoginInput("Enter your 2FA password.", tb_telegramPassword, bt_SubmitPassword);
                         break;
                     case null:
                         _telegramUser = _telegramClient.User;
@@ -391,6 +381,14 @@ namespace BraleTro
                 await SetTelegramErrorState(ex.Message);
             }
         }
+
+        private async Task AskForLoginInput(string prompt, TextBox input, Button submit) =>
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                tb_telegramLoginStatus.Text = prompt;
+                input.IsEnabled = true;
+                submit.IsEnabled = true;
+            });
 
         private async void bt_TelegramLogout_Click(object? s, RoutedEventArgs e)
         {
