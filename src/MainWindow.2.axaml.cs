@@ -69,7 +69,8 @@ namespace BraleTro
             MinHeight = 500;
             MaxWidth = 800;
             MaxHeight = 500;
-            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://BraleTro/Assets/BrivaVan_Logo.ico")));
+            using (var icon = AssetLoader.Open(new Uri("avares://BraleTro/Assets/BrivaVan_Logo.ico")))
+                Icon = new WindowIcon(icon);
 
             AddStyles();
 
@@ -703,6 +704,10 @@ namespace BraleTro
         /// </summary>
         private static IBrush Brush(uint color) => new ImmutableSolidColorBrush(color);
 
-        private static Bitmap LoadBitmap(string uri) => new Bitmap(AssetLoader.Open(new Uri(uri)));
+        private static Bitmap LoadBitmap(string uri)
+        {
+            using var stream = AssetLoader.Open(new Uri(uri));
+            return new Bitmap(stream);
+        }
     }
 }

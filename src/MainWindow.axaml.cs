@@ -733,8 +733,10 @@ namespace BraleTro
                     {
                         if (string.IsNullOrWhiteSpace(rawName)) continue;
 
-                        // 1. Get base name
-                        var rawChatName = GetChatNameById(rawName);
+                        // 1. Get base name; a chat hidden by the type filters is named from the dialogs fetched above
+                        long id = long.Parse(rawName);
+                        var rawChatName = GetChatNameById(rawName) ?? (_chats.TryGetValue(id, out var chat) ? chat.Title
+                            : _users.TryGetValue(id, out var user) ? (user.first_name + " " + user.last_name).Trim() : rawName);
 
                         // 2. Normalize it (remove chat id prefixes)
                         string normalized = NormalizeChatId(rawChatName) ?? rawChatName;

@@ -105,10 +105,14 @@ namespace BraleTro.Tests
             var window = Open();
             LogIn(window);
             WaitUntil(() => ListedChats(window).Length == 5);
-            Get<StackPanel>(window, "sp_ChannelsList").Children.OfType<CheckBox>().Single(c => (string)c.Content! == "Gold Signals").IsChecked = true;
+            foreach (var name in new[] { "Gold Signals", "Family" })
+                Get<StackPanel>(window, "sp_ChannelsList").Children.OfType<CheckBox>().Single(c => (string)c.Content! == name).IsChecked = true;
+            Get<CheckBox>(window, "cb_ChannelTypeGroups").IsChecked = false;
+            WaitUntil(() => ListedChats(window).Length == 3);
             Click(window, "bt_ToggleReceiving");
             var messages = Path.Combine(world.DataFolder, "Messages");
             WaitUntil(() => Directory.GetFiles(messages, "SelectedChannelNames_*").Any());
+            Assert.Equal(new[] { "Gold Signals", "Family" }, File.ReadAllLines(Directory.GetFiles(messages, "SelectedChannelNames_*").Single()));
 
             var saved = Path.Combine(messages, "Gold Signals.txt");
             world.AppendToInbox("""{"chat": 2002, "from": 1002, "text": "not copied"}""");
