@@ -132,7 +132,7 @@ namespace BraleTro
             // local values outrank style setters.
             Styles.Add(CreateStyle(x => x.OfType<Button>(),
                 new Setter(TemplatedControl.BackgroundProperty, Brush(4282348207u)),
-                new Setter(TemplatedControl.ForegroundProperty, Brush(uint.MaxValue)),
+                new Setter(TemplatedControl.ForegroundProperty, Brushes.White),
                 new Setter(TemplatedControl.BorderBrushProperty, Brush(4281352016u)),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(0)),
@@ -151,22 +151,21 @@ namespace BraleTro
             // foreground set here is inherited by the button's text content.
             Styles.Add(CreateStyle(x => x.OfType<Button>().Class(":pointerover").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"),
                 new Setter(ContentPresenter.BackgroundProperty, Brush(4279315790u)),
-                new Setter(TextBlock.ForegroundProperty, Brush(4294309365u))));
+                new Setter(TextBlock.ForegroundProperty, Brushes.WhiteSmoke)));
 
             // Comes after the hover rule, so when a button matches both, the disabled values win.
             // Opacity 0.7 is applied on the presenter only, not the whole button.
             Styles.Add(CreateStyle(x => x.OfType<Button>().Class(":disabled").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"),
                 new Setter(Visual.OpacityProperty, 0.7),
                 new Setter(ContentPresenter.BackgroundProperty, Brush(4282348207u)),
-                new Setter(TextBlock.ForegroundProperty, Brush(4294309365u))));
+                new Setter(TextBlock.ForegroundProperty, Brushes.WhiteSmoke)));
 
             Styles.Add(CreateStyle(x => x.OfType<Button>().Class("custom-hover").Class(":pointerover").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"),
                 new Setter(ContentPresenter.BackgroundProperty, Brush(4281680983u)),
-                new Setter(TextBlock.ForegroundProperty, Brush(4294309365u))));
+                new Setter(TextBlock.ForegroundProperty, Brushes.WhiteSmoke)));
 
-            // Like the CheckBox rule below, the background is the fully transparent 16777215.
             Styles.Add(CreateStyle(x => x.OfType<RadioButton>(),
-                new Setter(TemplatedControl.BackgroundProperty, Brush(16777215u)),
+                new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                 new Setter(TemplatedControl.ForegroundProperty, Brush(4290164922u)),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(4, 0, 0, 0)),
                 new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Left),
@@ -174,7 +173,7 @@ namespace BraleTro
                 new Setter(TemplatedControl.FontFamilyProperty, inter)));
 
             Styles.Add(CreateStyle(x => x.OfType<CheckBox>(),
-                new Setter(TemplatedControl.BackgroundProperty, Brush(16777215u)),
+                new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                 new Setter(TemplatedControl.ForegroundProperty, Brush(4290164922u)),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(7, 5, 0, 4)),
                 new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Left),
@@ -210,7 +209,7 @@ namespace BraleTro
             tb_telegramStatus = Register(nameScope, "tb_telegramStatus", new TextBlock
             {
                 Text = "Telegram Status: Disconnected",
-                Foreground = Brush(4294901760u),
+                Foreground = Brushes.Red,
                 FontSize = 9
             });
             Canvas.SetLeft(tb_telegramStatus, 30);
@@ -330,7 +329,7 @@ namespace BraleTro
                 Text = "Telegram Login",
                 FontSize = 14,
                 FontWeight = FontWeight.Bold,
-                Foreground = Brush(uint.MaxValue),
+                Foreground = Brushes.White,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 0, 0, 25)
             };
@@ -383,7 +382,7 @@ namespace BraleTro
                 Content = "Logout",
                 Width = 140,
                 Height = 35,
-                Background = Brush(4287299584u),
+                Background = Brushes.DarkRed,
                 CornerRadius = new CornerRadius(7)
             });
             logoutPanel.Children.Add(bt_TelegramLogout);
@@ -394,7 +393,7 @@ namespace BraleTro
                 Text = "",
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 15, 0, 0),
-                Foreground = Brush(4294967040u)
+                Foreground = Brushes.Yellow
             });
             Grid.SetRow(tb_telegramLoginStatus, 6);
             loginGrid.Children.Add(tb_telegramLoginStatus);
@@ -474,7 +473,7 @@ namespace BraleTro
                 Content = "Start Copying",
                 Height = 35,
                 Width = 95,
-                Background = Brush(4278222848u),
+                Background = Brushes.Green,
                 CornerRadius = new CornerRadius(7),
                 Margin = new Thickness(-175, 10, 5, 15)
             });
@@ -561,7 +560,7 @@ namespace BraleTro
                 FontSize = 10,
                 BorderThickness = new Thickness(0),
                 Height = 25,
-                Background = Brush(16777215u)
+                Background = Brushes.Transparent
             };
             Canvas.SetLeft(button, left);
             Canvas.SetTop(button, 0);
@@ -588,7 +587,7 @@ namespace BraleTro
             {
                 Text = text,
                 VerticalAlignment = VerticalAlignment.Center,
-                Foreground = Brush(4294309365u),
+                Foreground = Brushes.WhiteSmoke,
                 FontSize = 12
             });
 
@@ -698,10 +697,7 @@ namespace BraleTro
             return control;
         }
 
-        /// <summary>
-        /// The uint is read as 0xAARRGGBB. uint.MaxValue is 0xFFFFFFFF, opaque white. 16777215 is
-        /// 0x00FFFFFF, whose alpha byte is zero, so that brush is fully transparent.
-        /// </summary>
+        /// <summary>The uint is read as 0xAARRGGBB.</summary>
         private static IBrush Brush(uint color) => new ImmutableSolidColorBrush(color);
 
         private static Bitmap LoadBitmap(string uri)
