@@ -47,7 +47,7 @@ namespace BraleTro
         private User _telegramUser;
         private string _sessionFilePath;
         private readonly List<long> _selectedChatIds = new();
-        private readonly Dictionary<string, string> _channels = new();
+        private readonly Dictionary<string, string> _chatNames = new();
         private readonly Dictionary<long, ChatBase> _chats = new();
         private readonly Dictionary<long, User> _users = new();
         private readonly List<ChatBase> _availableChats = new();
@@ -195,7 +195,7 @@ namespace BraleTro
         }
 
         // --- Telegram UI State Helpers ---
-        private async Task SetTelegramConnectingState(string s) =>
+        private async Task SetTelegramConnectingState(string status) =>
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 // Every login input and logout is disabled while a step is pending, so no second
@@ -203,7 +203,7 @@ namespace BraleTro
                 // them.
                 tb_telegramStatus.Text = "Telegram: Connecting...";
                 tb_telegramStatus.Foreground = Brushes.Orange;
-                tb_telegramLoginStatus.Text = s;
+                tb_telegramLoginStatus.Text = status;
                 tb_telegramLoginStatus.Foreground = Brushes.Yellow;
                 tb_telegramPhone.IsEnabled = false;
                 bt_SubmitPhone.IsEnabled = false;
@@ -214,14 +214,14 @@ namespace BraleTro
                 bt_TelegramLogout.IsEnabled = false;
             });
 
-        private async Task SetTelegramConnectedState(User u)
+        private async Task SetTelegramConnectedState(User user)
         {
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 tb_telegramStatus.Text = "Telegram: Connected";
                 tb_telegramStatus.Foreground = Brushes.Green;
                 tb_telegramLoginStatus.Text = "Logged in: " + (
-                    u.username ?? u.phone);
+                    user.username ?? user.phone);
                 tb_telegramLoginStatus.Foreground = Brushes.LightGreen;
 
                 bt_TelegramLogout.IsEnabled = true; // Enable relevant controls
@@ -246,13 +246,13 @@ namespace BraleTro
         /// Phone and code inputs come back, but the password ones stay off. The cached selection is
         /// cleared after the dispatch, so starting again needs a new selection.
         /// </summary>
-        private async Task SetTelegramDisconnectedState(string s)
+        private async Task SetTelegramDisconnectedState(string status)
         {
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 tb_telegramStatus.Text = "Telegram: Disconnected";
                 tb_telegramStatus.Foreground = Brushes.Red;
-                tb_telegramLoginStatus.Text = s;
+                tb_telegramLoginStatus.Text = status;
                 tb_telegramLoginStatus.Foreground = Brushes.Yellow; // Reset status text
                 
                 tb_telegramPhone.IsEnabled = true;              
@@ -276,13 +276,13 @@ namespace BraleTro
         /// Password controls keep whatever state they had, and logout stays available only while a
         /// user object is still held.
         /// </summary>
-        private async Task SetTelegramErrorState(string e)
+        private async Task SetTelegramErrorState(string error)
         {
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 tb_telegramStatus.Text = "Telegram: Error";
                 tb_telegramStatus.Foreground = Brushes.Red;
-                tb_telegramLoginStatus.Text = e;
+                tb_telegramLoginStatus.Text = error;
                 tb_telegramLoginStatus.Foreground = Brushes.OrangeRed;
                 // Assume error allows retry input
                 tb_telegramPhone.IsEnabled = true;
@@ -445,14 +445,14 @@ namespace BraleTro
             await LoadAndDisplayChannels();
         #nullable enable
         /// <summary>
-        /// _channels keys are the plain numeric IDs written while listing chats, so any "Channel__"
+        /// _chatNames keys are the plain numeric IDs written while listing chats, so any "Channel__"
         /// or "Chat__" prefix is stripped first. Returns null for chats not listed under the
         /// current type filters.
         /// </summary>
         public string? GetChatNameById(string chatId)
         {
             var normalizedId = NormalizeChatId(chatId);
-            return _channels.TryGetValue(normalizedId, out var name) ? name : null;
+            return _chatNames.TryGetValue(normalizedId, out var name) ? name : null;
         }        // --- Load and Display Channels (Optimized & Simplified) ---
         private async Task LoadAndDisplayChannels()
         {
@@ -476,12 +476,12 @@ namespace BraleTro
 
             // Cleared before the fetch, so after a failed load no names resolve until the next
             // successful refresh.
-            _channels.Clear(); // Clear the main storage
+            _chatNames.Clear(); // Clear the main storage
 
             try
             {
                 // Get all dialogs from Telegram
-                var diags = await _telegramClient.Messages_GetAllDialogs();
+                var dialogs = await _telegramClient.Messages_GetAllDialogs();
 
                 // Get UI filter settings
                 bool showChannels = false, showGroups = false, showPrivate = false;
@@ -499,9 +499,9 @@ namespace BraleTro
                 var usersToShow = new List<User>();
 
                 // Filter chats (channels, supergroups, groups) based on UI checkboxes
-                if (diags.chats != null)
+                if (dialogs.chats != null)
                 {
-                    foreach (var chat in diags.chats.Values)
+                    foreach (var chat in dialogs.chats.Values)
                     {
                         bool shouldShow = false;
                         // Any other ChatBase kind matches neither branch and is never shown.
@@ -524,9 +524,9 @@ namespace BraleTro
                 }
 
                 // Filter users (private chats) based on UI checkboxes
-                if (diags.users != null && showPrivate)
+                if (dialogs.users != null && showPrivate)
                 {
-                    foreach (var user in diags.users.Values)
+                    foreach (var user in dialogs.users.Values)
                     {
                         // Exclude self and bots
                         if (user.id != _telegramUser.id && !user.IsBot)
@@ -557,7 +557,7 @@ namespace BraleTro
                         string chatNameToDisplay = TransliterateToAscii(chat.Title);
                         // Keyed by the plain ID string so GetChatNameById can find it. The map is
                         // rebuilt on each refresh and only holds chats that passed the filters.
-                        _channels[chat.ID.ToString()] = chatNameToDisplay; // Normalize key
+                        _chatNames[chat.ID.ToString()] = chatNameToDisplay; // Normalize key
 
                         // Tag holds the boxed long ID, and Channel_CheckBox_Changed only acts when
                         // it is a long. The checked state is restored from _selectedChatIds, so a
@@ -579,7 +579,7 @@ namespace BraleTro
                     foreach (var user in usersToShow)
                     {
                         string chatNameToDisplay = NormalizeChatId((user.first_name + " " + user.last_name).Trim());
-                        _channels[user.id.ToString()] = chatNameToDisplay; // Normalize key
+                        _chatNames[user.id.ToString()] = chatNameToDisplay; // Normalize key
 
                         var cb = new CheckBox
                         {
@@ -596,7 +596,7 @@ namespace BraleTro
                 });
                 // The found totals are counted before filtering; the displayed numbers are counted
                 // after it.
-                LogMessage($"Found {diags.chats?.Count ?? 0} chats & {diags.users?.Count ?? 0} users. Displayed {chatsToShow.Count} chats, {usersToShow.Count} users.");
+                LogMessage($"Found {dialogs.chats?.Count ?? 0} chats & {dialogs.users?.Count ?? 0} users. Displayed {chatsToShow.Count} chats, {usersToShow.Count} users.");
             }
             catch (Exception ex)
             {
@@ -704,21 +704,21 @@ namespace BraleTro
                 // rebuilt from a fresh dialog fetch each time copying starts.
                 _chats.Clear();
                 _users.Clear();
-                var diags = await _telegramClient.Messages_GetAllDialogs();
-                foreach (var (id, chat) in diags.chats)
+                var dialogs = await _telegramClient.Messages_GetAllDialogs();
+                foreach (var (id, chat) in dialogs.chats)
                 {
                     _chats[id] = chat;
                 }
-                foreach (var (id, user) in diags.users)
+                foreach (var (id, user) in dialogs.users)
                 {
                     _users[id] = user;
                 }
                 
                 // Get selected channels
-                List<string> selectedNames = GetSelectedChannels() ?? new List<string>();
-                selectedNames = selectedNames.Where(name => !string.IsNullOrWhiteSpace(name)).ToList() ?? new List<string>(); // Filter invalid names before transliterating
+                List<string> selectedIds = GetSelectedChatIds() ?? new List<string>();
+                selectedIds = selectedIds.Where(id => !string.IsNullOrWhiteSpace(id)).ToList() ?? new List<string>(); // Filter invalid IDs before naming them
 
-                if (selectedNames.Count == 0)
+                if (selectedIds.Count == 0)
                 {
                     LogMessage("No channels selected to save", LogLevel.Warning);
                     return;
@@ -727,16 +727,16 @@ namespace BraleTro
                 // Transliterate and normalize names
                 var cleanedNames = new List<string>();
 
-                foreach (string? rawName in selectedNames)
+                foreach (string? rawId in selectedIds)
                 {
                     try
                     {
-                        if (string.IsNullOrWhiteSpace(rawName)) continue;
+                        if (string.IsNullOrWhiteSpace(rawId)) continue;
 
                         // 1. Get base name; a chat hidden by the type filters is named from the dialogs fetched above
-                        long id = long.Parse(rawName);
-                        var rawChatName = GetChatNameById(rawName) ?? (_chats.TryGetValue(id, out var chat) ? chat.Title
-                            : _users.TryGetValue(id, out var user) ? (user.first_name + " " + user.last_name).Trim() : rawName);
+                        long id = long.Parse(rawId);
+                        var rawChatName = GetChatNameById(rawId) ?? (_chats.TryGetValue(id, out var chat) ? chat.Title
+                            : _users.TryGetValue(id, out var user) ? (user.first_name + " " + user.last_name).Trim() : rawId);
 
                         // 2. Normalize it (remove chat id prefixes)
                         string normalized = NormalizeChatId(rawChatName) ?? rawChatName;
@@ -761,7 +761,7 @@ namespace BraleTro
                     }
                     catch (Exception ex)
                     {
-                        LogMessage($"Error processing channel {rawName}: {ex.Message}", LogLevel.Error);
+                        LogMessage($"Error processing channel {rawId}: {ex.Message}", LogLevel.Error);
                     }
                 }
                 
@@ -789,7 +789,7 @@ namespace BraleTro
 
             
         }
-        private List<string> GetSelectedChannels()
+        private List<string> GetSelectedChatIds()
         {
             return _selectedChatIds
                 .Select(id => id.ToString())
@@ -885,21 +885,21 @@ namespace BraleTro
                 }
             });
         }
-        private void DisableChannelSelectionUI(bool dis)
+        private void DisableChannelSelectionUI(bool disable)
         {
             Dispatcher.UIThread.InvokeAsync(() =>
             { // Ensure on UI thread
-                bt_RefreshChannels.IsEnabled = !dis;
-                cb_ChannelTypeChannels.IsEnabled = !dis;
-                cb_ChannelTypeGroups.IsEnabled = !dis;
-                cb_ChannelTypePrivate.IsEnabled = !dis;
+                bt_RefreshChannels.IsEnabled = !disable;
+                cb_ChannelTypeChannels.IsEnabled = !disable;
+                cb_ChannelTypeGroups.IsEnabled = !disable;
+                cb_ChannelTypePrivate.IsEnabled = !disable;
                 // Children can also include the loading or error TextBlocks, which are toggled
                 // along with the checkboxes.
                 foreach (var control in sp_ChannelsList.Children)
                 {
                     if (control is Control c)
                     {
-                        c.IsEnabled = !dis;
+                        c.IsEnabled = !disable;
                     }
                 }
             });
@@ -1039,18 +1039,18 @@ namespace BraleTro
 
 
         private async Task ProcessAndSaveMessage(
-    Message m,
-    IReadOnlyDictionary<long, ChatBase> cs,
-    IReadOnlyDictionary<long, User> us,
+    Message message,
+    IReadOnlyDictionary<long, ChatBase> chats,
+    IReadOnlyDictionary<long, User> users,
     Message repliedMessage)
         {
-            var currentChatId = m.Peer.ID;
+            var currentChatId = message.Peer.ID;
             // Messages from chats not in _selectedChatIds end here, after any reply fetch has
             // already run.
             if (!_selectedChatIds.Contains(currentChatId)) return;
 
             // Get Chat name
-            string cn = cs.TryGetValue(currentChatId, out var chat)
+            string chatName = chats.TryGetValue(currentChatId, out var chat)
                 ? chat.ToString()
                 : $"Chat_{currentChatId}";
 
@@ -1059,25 +1059,25 @@ namespace BraleTro
             string posterName = "N/A";
             // Without a user sender, posterId stays 0; channel posts get "Channel" and anything
             // else keeps "N/A".
-            if (m.From is PeerUser u)
+            if (message.From is PeerUser fromUser)
             {
-                posterId = u.user_id;
-                if (us.TryGetValue(posterId, out var user))
+                posterId = fromUser.user_id;
+                if (users.TryGetValue(posterId, out var user))
                 {
                     posterName = user.ToString();
                 }
             }
-            else if (m.Peer is PeerChannel)
+            else if (message.Peer is PeerChannel)
             {
                 posterName = "Channel";
             }
-            var messageContent = ProcessMessageContent(m.message);
+            var messageContent = ProcessMessageContent(message.message);
             var repliedMessageContent = repliedMessage != null
       ?ProcessMessageContent(repliedMessage.message)
       : "NONE";
             // The log line is capped at 2000 characters; the saved content is not cut.
-            LogMessage($"'{cn}': {messageContent?.Substring(0, Math.Min(messageContent?.Length ?? 0, 2000))}");
-            await SaveProcessedMessageToFile(messageContent, repliedMessageContent, m, cn, posterId, posterName);
+            LogMessage($"'{chatName}': {messageContent?.Substring(0, Math.Min(messageContent?.Length ?? 0, 2000))}");
+            await SaveProcessedMessageToFile(messageContent, repliedMessageContent, message, chatName, posterId, posterName);
 
 
         }
