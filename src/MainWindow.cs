@@ -289,9 +289,6 @@ namespace BraleTro
                 bt_SubmitPhone.IsEnabled = true;
                 tb_telegramCode.IsEnabled = true;
                 bt_SubmitCode.IsEnabled = true;
-                // Password enabled/disabled depends on if we were waiting
-                tb_telegramPassword.IsEnabled = tb_telegramPassword.IsEnabled;
-                bt_SubmitPassword.IsEnabled = bt_SubmitPassword.IsEnabled;
                 bt_TelegramLogout.IsEnabled = _telegramUser != null;
             });
         }
@@ -453,7 +450,9 @@ namespace BraleTro
         {
             var normalizedId = NormalizeChatId(chatId);
             return _chatNames.TryGetValue(normalizedId, out var name) ? name : null;
-        }        // --- Load and Display Channels (Optimized & Simplified) ---
+        }
+
+        // --- Load and Display Channels ---
         private async Task LoadAndDisplayChannels()
         {
             
@@ -511,7 +510,7 @@ namespace BraleTro
                             // Differentiate based on IsChannel flag
                             shouldShow = channel.IsChannel ? showChannels : showGroups;
                         }
-                        else if (chat is Chat basicGroup)
+                        else if (chat is Chat)
                         {
                             shouldShow = showGroups;
                         }
@@ -634,7 +633,7 @@ namespace BraleTro
                 // A Tag of any other type is ignored and nothing is saved. The Contains check
                 // keeps the list free of duplicates, and the config is written on every toggle.
                 if (cb.Tag is long id)
-                { // Store ID is long again
+                {
                     if (cb.IsChecked ?? false)
                     {
                         if (!_selectedChatIds.Contains(id))
@@ -698,7 +697,7 @@ namespace BraleTro
                 string fileName = $"DTTGCopierSession_{cleanedPhoneNumber}.session";
                 fileName = Regex.Replace(fileName, @"[\\/*?:""<>|]", "_");
 
-                string txtFilePath = Path.Combine(messagesBasePath ?? "", $"SelectedChannelNames_{fileName}.txt");
+                string txtFilePath = Path.Combine(messagesBasePath, $"SelectedChannelNames_{fileName}.txt");
 
                 // GetMessageByIdAsync resolves reply lookups against these caches. They are
                 // rebuilt from a fresh dialog fetch each time copying starts.
@@ -715,8 +714,8 @@ namespace BraleTro
                 }
                 
                 // Get selected channels
-                List<string> selectedIds = GetSelectedChatIds() ?? new List<string>();
-                selectedIds = selectedIds.Where(id => !string.IsNullOrWhiteSpace(id)).ToList() ?? new List<string>(); // Filter invalid IDs before naming them
+                List<string> selectedIds = GetSelectedChatIds();
+                selectedIds = selectedIds.Where(id => !string.IsNullOrWhiteSpace(id)).ToList(); // Filter invalid IDs before naming them
 
                 if (selectedIds.Count == 0)
                 {
@@ -739,9 +738,9 @@ namespace BraleTro
                             : _users.TryGetValue(id, out var user) ? (user.first_name + " " + user.last_name).Trim() : rawId);
 
                         // 2. Normalize it (remove chat id prefixes)
-                        string normalized = NormalizeChatId(rawChatName) ?? rawChatName;
+                        string normalized = NormalizeChatId(rawChatName);
 
-                        normalized = TransliterateToAscii(normalized) ?? normalized;
+                        normalized = TransliterateToAscii(normalized);
 
 
 
@@ -750,7 +749,7 @@ namespace BraleTro
 
                         // 4. Final ASCII conversion
 
-                        sanitized = NormalizeToAscii(sanitized) ?? sanitized;
+                        sanitized = NormalizeToAscii(sanitized);
 
                         // 5. Store only valid names
 
@@ -770,7 +769,7 @@ namespace BraleTro
                 // Safe write with UTF-8 encoding
                 if (cleanedNames.Count > 0)
                 {
-                    Directory.CreateDirectory(messagesBasePath ?? Directory.GetCurrentDirectory());
+                    Directory.CreateDirectory(messagesBasePath);
                     // Written without a BOM; the file is replaced each time copying starts.
                     File.WriteAllLines(txtFilePath, cleanedNames, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
                     LogMessage($"Saved {cleanedNames.Count} channel names to {txtFilePath}");
@@ -949,29 +948,23 @@ namespace BraleTro
                 // because nothing observes it.
                 if (messageBase is Message msg)
                 { 
-                    var currentReplyId = replyToMsgId;
-                    var currentChatId = chatId;
-                    var chats = updates.Chats;
-                    var users = updates.Users;
-                    // No need to copy chats/users if using Dictionary<long, T> from client event
-
                     Task.Run(async () =>
                     {
                         try
                         {
                             MessageBase? repliedMessageBase = null;
-                            if (currentReplyId != null)
+                            if (replyToMsgId != null)
                             {
-                                repliedMessageBase = await GetMessageByIdAsync(currentChatId, currentReplyId.Value);
+                                repliedMessageBase = await GetMessageByIdAsync(chatId, replyToMsgId.Value);
                             }
                             if (repliedMessageBase is Message repliedMsg)
                             {
-                                await ProcessAndSaveMessage(msg, chats, users, repliedMsg);
+                                await ProcessAndSaveMessage(msg, updates.Chats, updates.Users, repliedMsg);
                                 return;
                             }
 
                             // If replied message couldn't be fetched, process without it
-                            await ProcessAndSaveMessage(msg, chats, users, null);
+                            await ProcessAndSaveMessage(msg, updates.Chats, updates.Users, null);
                         }
                         catch (Exception ex)
                         {
@@ -1120,7 +1113,6 @@ namespace BraleTro
             }
 
             var cleanedRaw = CleanText(rawMessage);
-            string result;
             // Assume UpdateSmartProcessingStateAsync was called before processing
             if (_isSmartProcessingEnabled)
             {
@@ -1128,12 +1120,12 @@ namespace BraleTro
                 {
                     LogMessage($"Smart Processing Enabled (using cached state). Processing message...", LogLevel.Debug);
                     var processed = _signalProcessor.UpdateMessageInJson(cleanedRaw);
-                    result = string.IsNullOrEmpty(processed) ? cleanedRaw : processed;
+                    return string.IsNullOrEmpty(processed) ? cleanedRaw : processed;
                 }
                 catch (Exception ex)
                 {
                     LogMessage($"Content processing error during Smart Processing: {ex.Message}", LogLevel.Error);
-                    result = cleanedRaw; // Fallback
+                    return cleanedRaw; // Fallback
                 }
             }
             else
@@ -1141,7 +1133,6 @@ namespace BraleTro
                 LogMessage($"Smart Processing Disabled (using cached state). Returning raw message.", LogLevel.Debug);
                 return cleanedRaw;
             }
-            return result;
         }
 
         /// <summary>
@@ -1222,11 +1213,9 @@ namespace BraleTro
         /// </summary>
         private async Task UpdateSmartProcessingStateAsync()
         {
-            bool isEnabled = true; // Default to enabled if reading fails
             try
             {
-                isEnabled = await Dispatcher.UIThread.InvokeAsync(() => cb_SmartSignalProcessing?.IsChecked ?? true);
-                _isSmartProcessingEnabled = isEnabled;
+                _isSmartProcessingEnabled = await Dispatcher.UIThread.InvokeAsync(() => cb_SmartSignalProcessing?.IsChecked ?? true);
                 LogMessage($"Smart Signal Processing state updated to: {_isSmartProcessingEnabled}", LogLevel.Debug);
             }
             catch (Exception ex)
@@ -1237,8 +1226,6 @@ namespace BraleTro
                     LogLevel.Warning
                 );
             }
-
-            // No return value, just update the field
         }
     }
 }
